@@ -4,12 +4,8 @@ using Resto.Front.Api.Data.Assortment;
 
 namespace Resto.Front.Api.StopListManagerPlugin
 {
-    public static class Extentions
+    public static partial class Extentions
     {
-        public static List<IProduct> GetCafePoducts(this IOperationService os)
-        {
-            return os.GetAllProducts().Where(x => x.CheckTag()).ToList();
-        }
         /// <summary>
         /// True when any tag's group name and value both match the configured TagName and TagValue
         /// exactly.

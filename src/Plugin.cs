@@ -6,7 +6,6 @@ using System.Reactive.Linq;
 using Newtonsoft.Json;
 using Resto.Front.Api.Attributes;
 using Resto.Front.Api.Data.Assortment;
-using Resto.Front.Api.Exceptions;
 using Resto.Front.Api.StopListManagerPlugin.Properties;
 using Resto.Front.Api.UI;
 using Timer = System.Threading.Timer;
@@ -50,6 +49,8 @@ namespace Resto.Front.Api.StopListManagerPlugin
         {
             while (subscriptions.Count > 0)
                 subscriptions.Pop().Dispose();
+            timer.Dispose();
+            timer2.Dispose();
         }
 
         public Plugin()
@@ -413,7 +414,7 @@ namespace Resto.Front.Api.StopListManagerPlugin
         {
             var t = DateTime.Now.TimeOfDay;
 
-            if(Settings.Default.OpeningTime < Settings.Default.ClosingTime)
+            if(Settings.Default.OpeningTime <= Settings.Default.ClosingTime)
             {
                 return Settings.Default.OpeningTime < t && t < Settings.Default.ClosingTime;
             }
