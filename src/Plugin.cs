@@ -312,7 +312,7 @@ namespace Resto.Front.Api.StopListManagerPlugin
                     PluginContext.Log.Error(ex.Message, ex);
                     // isWorkingTime already holds the new state here, so it picks the message
                     // matching the direction that failed.
-                    if (isWorkingTime)
+                    if (!isWorkingTime)
                     {
                         PluginContext.Operations.AddErrorMessage("Блюда Кафе не могут быть перемещены в стоп-лист в нерабочее время Кафе. Переместите блюда Кафе, доступные к заказу, вручную и обратитесь в службу поддержки", "StopListManager");
                     }
@@ -373,7 +373,7 @@ namespace Resto.Front.Api.StopListManagerPlugin
                 {
                     int counter = 0;
                     var products = cafeProducts.Where(product => !currentStopListProductIds.Contains(product.Id)).ToList();
-                    Storage.SetData(products.Select(x => new Product { Id = x.Id, PluginUpdate = true, PluginUpdateDate = DateTime.Now }).ToList());
+                    Storage.AddRangeData(products.Select(x => new Product { Id = x.Id, PluginUpdate = true, PluginUpdateDate = DateTime.Now }).ToList());
                     products.ForEach(product => {
                         counter++;
                         if (counter == 5)
@@ -390,7 +390,7 @@ namespace Resto.Front.Api.StopListManagerPlugin
             catch (Exception ex)
             {
                 PluginContext.Log.Error(ex.Message, ex);
-                if (isWorkingTime)
+                if (!isWorkingTime)
                 {
                     PluginContext.Operations.AddErrorMessage("Блюда Кафе не могут быть перемещены в стоп-лист в нерабочее время Кафе. Переместите блюда Кафе, доступные к заказу, вручную и обратитесь в службу поддержки", "StopListManager");
                 }
@@ -449,10 +449,8 @@ namespace Resto.Front.Api.StopListManagerPlugin
                             value.PluginUpdate = false;
                             if (value.PluginUpdateDate == null)
                                 continue;
-                            // Skips changes within 5 seconds of the plug-in's own update. Only the
-                            // time of day is compared, so across midnight the difference is
-                            // negative and also skips.
-                            if (DateTime.Now.TimeOfDay - value.PluginUpdateDate.Value.TimeOfDay < new TimeSpan(0, 0, 5))
+                            // Skips changes within 5 seconds of the plug-in's own update.
+                            if (DateTime.Now - value.PluginUpdateDate.Value < new TimeSpan(0, 0, 5))
                                 continue;
                         }
 
@@ -485,7 +483,7 @@ namespace Resto.Front.Api.StopListManagerPlugin
                             value.PluginUpdate = false;
                             if (value.PluginUpdateDate == null)
                                 continue;
-                            if (DateTime.Now.TimeOfDay - value.PluginUpdateDate.Value.TimeOfDay < new TimeSpan(0, 0, 5))
+                            if (DateTime.Now - value.PluginUpdateDate.Value < new TimeSpan(0, 0, 5))
                                 continue;
                         }                            
 

@@ -17,7 +17,7 @@ namespace Resto.Front.Api.StopListManagerPlugin
 
         private Boolean AreSizesEqual(IProductSize x, IProductSize y)
         {
-            return AreSizesEqual(x.Id, y.Id);
+            return AreSizesEqual(x?.Id, y?.Id);
         }
 
         private Boolean AreSizesEqual(Guid? x, Guid? y)

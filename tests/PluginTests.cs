@@ -43,6 +43,11 @@ namespace Resto.Front.Api.StopListManagerPlugin.Tests
             Assert.True(Stopped(dish));
             Assert.False(Stopped(tea));
             Assert.Equal(new[] { dish.Id }, LocalList());
+
+            // A restart after hours keeps the dishes that the plug-in stopped before it.
+            plugin.Dispose();
+            Start();
+            Assert.Equal(new[] { dish.Id }, LocalList());
         }
 
         [Fact]
