@@ -5,6 +5,7 @@ using System.IO;
 using System.Linq;
 using System.Text;
 using System.Threading;
+using System.Threading.Tasks;
 using Newtonsoft.Json;
 using Resto.Front.Api.Data.Assortment;
 using Resto.Front.Api.StopListManagerPlugin.Properties;
@@ -226,8 +227,14 @@ namespace Resto.Front.Api.StopListManagerPlugin.Tests
                     }
                     File.WriteAllText(config, original.Replace("<value>True</value>", "<value>False</value>"));
 
-                    Assert.True(example.WaitForExit(75000));
-                    Assert.Contains("The front stops the plug-in: Enable = false", example.StandardOutput.ReadToEnd());
+                    var stops = Task.Run(() =>
+                    {
+                        while ((line = example.StandardOutput.ReadLine()) != null)
+                            if (line == "The front stops the plug-in: Enable = false")
+                                return true;
+                        return false;
+                    });
+                    Assert.True(stops.Wait(75000) && stops.Result);
                 }
                 finally
                 {
