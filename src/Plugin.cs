@@ -109,7 +109,7 @@ namespace Resto.Front.Api.StopListManagerPlugin
             timer2 = new Timer(ReloadConfig, null, TimeSpan.FromMinutes(1), TimeSpan.FromMinutes(1)); 
             // Set before FirstCheck so the startup pass and the first timer tick agree on the
             // current period.
-            isWorkingTime = СheckIsWorkingTime();
+            isWorkingTime = CheckIsWorkingTime();
             updateInProccess = false;
 
             PluginContext.Operations.AddButtonToWindowsServiceMenu("Перенести блюда в стоп лист", x => FillStopList((x, null)));
@@ -231,7 +231,7 @@ namespace Resto.Front.Api.StopListManagerPlugin
         {
             if (updateInProccess) return;
 
-            var newWorkingTime = СheckIsWorkingTime();
+            var newWorkingTime = CheckIsWorkingTime();
 
             // Acts only on a transition between open and closed, not on every tick.
             if(isWorkingTime != newWorkingTime)
@@ -410,7 +410,7 @@ namespace Resto.Front.Api.StopListManagerPlugin
         /// midnight: opening 22:00 and closing 06:00 count 23:00 and 05:00 as working time. Equal
         /// times always give false.
         /// </summary>
-        private Boolean СheckIsWorkingTime()
+        private Boolean CheckIsWorkingTime()
         {
             var t = DateTime.Now.TimeOfDay;
 
