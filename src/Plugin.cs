@@ -22,7 +22,7 @@ namespace Resto.Front.Api.StopListManagerPlugin
         private readonly Stack<IDisposable> subscriptions;
 
         private Timer timer;
-        private Timer timer2;
+        private Timer reloadConfigTimer;
         /// <summary>
         /// Cached result of the working-hours check; CheckTime compares it with a fresh check every
         /// second and acts only when the two differ.
@@ -50,7 +50,7 @@ namespace Resto.Front.Api.StopListManagerPlugin
             while (subscriptions.Count > 0)
                 subscriptions.Pop().Dispose();
             timer.Dispose();
-            timer2.Dispose();
+            reloadConfigTimer.Dispose();
         }
 
         public Plugin()
@@ -106,7 +106,7 @@ namespace Resto.Front.Api.StopListManagerPlugin
             // First tick after 5 seconds, then every second; ticks run on thread pool threads, not
             // the UI thread.
             timer = new Timer(CheckTime, null, TimeSpan.FromSeconds(5), TimeSpan.FromSeconds(1));
-            timer2 = new Timer(ReloadConfig, null, TimeSpan.FromMinutes(1), TimeSpan.FromMinutes(1)); 
+            reloadConfigTimer = new Timer(ReloadConfig, null, TimeSpan.FromMinutes(1), TimeSpan.FromMinutes(1)); 
             // Set before FirstCheck so the startup pass and the first timer tick agree on the
             // current period.
             isWorkingTime = CheckIsWorkingTime();
