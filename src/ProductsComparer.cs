@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using Resto.Front.Api.Data.Assortment;
-using Resto.Front.Api.Data.Common;
 
 namespace Resto.Front.Api.StopListManagerPlugin
 {
@@ -12,7 +11,7 @@ namespace Resto.Front.Api.StopListManagerPlugin
             // Two entries are equal when product id and size id match; a null size id matches only
             // another null.
             return AreSizesEqual(x.Key.GuidSize, y.Key.GuidSize) &&
-                   ((IEntity) x.Key.Product).Id == ((IEntity) y.Key.Product).Id;
+                   x.Key.Product.Id == y.Key.Product.Id;
         }
 
         private Boolean AreSizesEqual(IProductSize x, IProductSize y)
@@ -32,7 +31,7 @@ namespace Resto.Front.Api.StopListManagerPlugin
         {
             // Hashes the size object while Equals compares size ids, so equal entries hash alike
             // only if the size's own hash follows its id.
-            return ((IEntity) obj.Key.Product).Id.GetHashCode() ^ obj.Key.GuidSize.GetHashCode();
+            return obj.Key.Product.Id.GetHashCode() ^ obj.Key.GuidSize.GetHashCode();
         }
     }
 }
