@@ -31,8 +31,7 @@ namespace Resto.Front.Api.StopListManagerPlugin
             }
             else
             {
-                // The deserialized value is already a list, so this cast never yields null.
-                data = dataFromJson as List<Product>;
+                data = dataFromJson;
             }
         }
 
@@ -84,7 +83,7 @@ namespace Resto.Front.Api.StopListManagerPlugin
             }
             else
             {
-                data = dataFromJson as List<Product>;
+                data = dataFromJson;
             }
         }
 
